@@ -1,0 +1,85 @@
+using EvdeBex.Attributes;
+using System;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Reflection;
+
+namespace EvdeBex
+{
+    class ExpressionInfo : ExpressionVisitor
+    {
+        public ExpressionInfo(Expression expression, string expressionBody, string tableName)
+        {
+            this.tableName = tableName;
+            ex = expressionBody;
+            Visit(expression);
+        }
+        private string MemberAccessNode { get; set; }
+        private string ex { get; set; }
+        private string tableName { get; set; }
+
+        public string Values()
+        {
+            ex = ex.Replace("OrElse", " OR ").Replace("AndAlso", " AND ").Replace("==", "=").Replace("\"", "'");
+            return ex;
+        }
+
+        protected override Expression VisitConstant(ConstantExpression node)
+        {
+            if (node.Value != null && !node.Value.ToString().All(a => char.IsDigit(a)))
+            {
+                if (!ex.Contains($"'{node.Value}'"))
+                {
+                    ex = ex.Replace("\"" + node.Value.ToString() + "\"", "N'" + node.Value.ToString().Replace("'", "''") + "'");
+                    if(node.Value.ToString() == "True" || node.Value.ToString() == "False")
+                    {
+                        ex = ex.Replace(node.Value.ToString(), $"'{node.Value}'");
+                    }
+                }
+                   
+            }
+            else if(node.Value == null)
+            {
+                ex = ex.Replace(" == null)", " is null)");
+            }
+            return base.VisitConstant(node);
+        }
+        protected override Expression VisitMember(MemberExpression node)
+        {
+
+            if (node.Expression.NodeType == ExpressionType.Parameter)
+            {
+                PropertyInfo thisProp = node.Member.DeclaringType.GetProperty(node.Member.Name);
+                var col = (ColumnAttribute)Attribute.GetCustomAttribute(thisProp, typeof(ColumnAttribute));
+                var fk = (ForeignKeyAttribute)Attribute.GetCustomAttribute(thisProp, typeof(ForeignKeyAttribute));
+                string columnName = "";
+                if (fk==null && col==null)
+                {
+                    ex = ex.Replace(node.ToString(), tableName + "." + node.Member.Name);
+                    return base.VisitMember(node);
+                }
+                columnName = thisProp.Name;
+                if (fk != null)
+                {
+                    columnName = fk.GetColumnName(thisProp);
+                }
+                if (col != null)
+                {
+                    columnName = !string.IsNullOrEmpty(col.ColumnName) ? col.ColumnName : columnName;
+                }
+                if (string.IsNullOrEmpty(MemberAccessNode)){
+                    ex = ex.Replace(node.ToString(), tableName + "." + columnName);
+                }
+                else
+                {
+                    ex = ex.Replace(MemberAccessNode, tableName + "." + columnName);
+                    MemberAccessNode = "";
+                }
+                return base.VisitMember(node);
+            }
+            MemberAccessNode = node.ToString();
+            return base.VisitMember(node);
+        }
+        
+    }
+}

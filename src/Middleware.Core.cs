@@ -1,0 +1,60 @@
+using System;
+using System.Dynamic;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using System.IO;
+
+namespace EvdeBex
+{
+    public class RequestDatabaseMiddleware
+    {
+        private readonly RequestDelegate next;
+        private readonly ILogger<RequestDatabaseMiddleware> logger;
+        private static IHostingEnvironment _env;
+        private static string databaseName;
+        public static string DatabaseName => databaseName;
+
+        public RequestDatabaseMiddleware(RequestDelegate Next, ILogger<RequestDatabaseMiddleware> Logger, IHostingEnvironment env )
+        {
+            _env = env;
+            next = Next;
+            logger = Logger;
+        }
+
+        public async Task Invoke(HttpContext httpContext)
+        {
+            databaseName = getDatabaseFromHost(httpContext);
+            await next(httpContext);
+        }
+        public static string getDatabaseFromHost(HttpContext HttpContext)
+        {
+            var host = HttpContext.Request.Host.Host;
+            string tempDatabaseName = "";
+            var path = _env.WebRootPath + "\\files\\";
+            if (host != "localhost")
+            {
+                if (File.Exists(path + host + ".txt"))
+                {
+                    tempDatabaseName = host;
+                } 
+            }
+            else
+            {
+                tempDatabaseName = "denemeDrabenia1";
+            }
+
+            return tempDatabaseName;
+        }
+    }
+
+    public static class MiddlewareExtensions
+    {
+        public static IApplicationBuilder UseEvdeBex(this IApplicationBuilder builder)
+        {
+            return builder.UseMiddleware<RequestDatabaseMiddleware>();
+        }
+    }
+}

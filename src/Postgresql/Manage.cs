@@ -1,0 +1,36 @@
+using System;
+using System.Reflection;
+
+using Npgsql;
+using NArrow = EvdeBex.Attributes;
+using System.Globalization;
+
+namespace EvdeBex.Postgresql
+{
+    public static class Manage
+    {
+        public static void MakeMigration(string databaseName)
+        {
+            var culture = new CultureInfo("en-US");
+            System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            databaseName = databaseName.ToLower(culture);
+            Assembly calAssmbly = Assembly.GetCallingAssembly();
+            if (DataConnection.CheckDatabase(databaseName))
+            {
+                #region Usual Db checks
+                DataConnection.AlterTables(databaseName, calAssmbly);
+                DataConnection.CheckMigration(databaseName);
+                #endregion
+            }
+            else
+            {
+                #region New Database Creation
+                DataConnection.CreateDatabase(databaseName);
+                DataConnection.CreateMigrationTable(databaseName);
+                DataConnection.CreateTables(databaseName, calAssmbly);
+                #endregion
+            }
+
+        }
+    }
+}
