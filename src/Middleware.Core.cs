@@ -33,7 +33,7 @@ namespace EvdeBex
         {
             var host = HttpContext.Request.Host.Host;
             string tempDatabaseName = "";
-            var path = _env.WebRootPath + "\\files\\";
+            var path = Path.Join(_env.WebRootPath, "files") + Path.DirectorySeparatorChar;
             if (host != "localhost")
             {
                 if (File.Exists(path + host + ".txt"))

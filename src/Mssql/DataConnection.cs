@@ -104,9 +104,8 @@ namespace EvdeBex.Mssql
             foreach (Type type in Assembly.GetCallingAssembly().GetTypes())
             {
                 // Compares only the name of the generic base type, so any base class whose name
-                // matches Model`1 is treated as a model, and types without a base type would throw
-                // here.
-                if (type.BaseType.Name == typeof(Model<>).Name)
+                // matches Model`1 is treated as a model; types without a base type are skipped.
+                if (type.BaseType?.Name == typeof(Model<>).Name)
                 {
                     CreateTable(databaseName, type);
                 }
@@ -117,7 +116,7 @@ namespace EvdeBex.Mssql
         {
             foreach (Type type in asm.GetTypes())
             {
-                if (type.BaseType.Name == typeof(Model<>).Name)
+                if (type.BaseType?.Name == typeof(Model<>).Name)
                 {
                     CreateTable(databaseName, type);
                 }
@@ -177,7 +176,7 @@ namespace EvdeBex.Mssql
         {
             foreach (Type type in asm.GetTypes())
             {
-                if (type.BaseType.Name == typeof(Model<>).Name)
+                if (type.BaseType?.Name == typeof(Model<>).Name)
                 {
                     AlterTable(databaseName, type);
                 }
@@ -188,7 +187,7 @@ namespace EvdeBex.Mssql
         {
             foreach (Type type in Assembly.GetCallingAssembly().GetTypes())
             {
-                if (type.BaseType.Name == typeof(Model<>).Name)
+                if (type.BaseType?.Name == typeof(Model<>).Name)
                 {
                     AlterTable(databaseName, type);
                 }

@@ -63,8 +63,8 @@ namespace EvdeBex.Mssql
             string ColumnName = exp.Body.ToString();
             // The object-returning lambda boxes value types, so the body reads Convert(x.Age,
             // Object); the text between "(" and the first "," is taken, giving x.Age, then Age. A
-            // body with no "(" or "," produces a wrong slice or throws.
-            ColumnName = ColumnName.Substring((ColumnName.IndexOf('(') + 1), ((ColumnName.IndexOf(',') - ColumnName.IndexOf('(')) - 1));
+            // reference-type body such as x.Name has no wrapper and is taken whole.
+            ColumnName = ColumnName.Contains('(') ? ColumnName.Substring((ColumnName.IndexOf('(') + 1), ((ColumnName.IndexOf(',') - ColumnName.IndexOf('(')) - 1)) : ColumnName;
             string param = exp.Parameters[0].Name;
             ColumnName = ColumnName.Replace(param + ".", "");
             ColumnName = ColumnName.Trim();
@@ -79,14 +79,14 @@ namespace EvdeBex.Mssql
         {
             string TableName = typeof(T).BaseType.GetProperty("TableName").GetValue(null).ToString();
             string ColumnName1 = exp1.Body.ToString();
-            ColumnName1 = ColumnName1.Substring((ColumnName1.IndexOf('(') + 1), ((ColumnName1.IndexOf(',') - ColumnName1.IndexOf('(')) - 1));
+            ColumnName1 = ColumnName1.Contains('(') ? ColumnName1.Substring((ColumnName1.IndexOf('(') + 1), ((ColumnName1.IndexOf(',') - ColumnName1.IndexOf('(')) - 1)) : ColumnName1;
             string param = exp1.Parameters[0].Name;
             ColumnName1 = ColumnName1.Replace(param + ".", "");
             ColumnName1 = ColumnName1.Trim();
             ColumnName1 = $"{TableName}.{ColumnName1}";
 
             string ColumnName2 = exp2.Body.ToString();
-            ColumnName2 = ColumnName2.Substring((ColumnName2.IndexOf('(') + 1), ((ColumnName2.IndexOf(',') - ColumnName2.IndexOf('(')) - 1));
+            ColumnName2 = ColumnName2.Contains('(') ? ColumnName2.Substring((ColumnName2.IndexOf('(') + 1), ((ColumnName2.IndexOf(',') - ColumnName2.IndexOf('(')) - 1)) : ColumnName2;
             param = exp2.Parameters[0].Name;
             ColumnName2 = ColumnName2.Replace(param + ".", "");
             ColumnName2 = ColumnName2.Trim();
@@ -100,7 +100,7 @@ namespace EvdeBex.Mssql
         {
             string TableName = typeof(T).BaseType.GetProperty("TableName").GetValue(null).ToString();
             string ColumnName = exp.Body.ToString();
-            ColumnName = ColumnName.Substring((ColumnName.IndexOf('(') + 1), ((ColumnName.IndexOf(',') - ColumnName.IndexOf('(')) - 1));
+            ColumnName = ColumnName.Contains('(') ? ColumnName.Substring((ColumnName.IndexOf('(') + 1), ((ColumnName.IndexOf(',') - ColumnName.IndexOf('(')) - 1)) : ColumnName;
             string param = exp.Parameters[0].Name;
             ColumnName = ColumnName.Replace(param + ".", "");
             ColumnName = ColumnName.Trim();

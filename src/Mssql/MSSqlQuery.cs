@@ -17,7 +17,7 @@ namespace EvdeBex.Mssql
     {
         private static string userId = "<db-user>";
         private static string pwd="<db-password>";
-        private static string server="sql-server.example";
+        private static string server="localhost";
       
         /// <summary>
         /// ConnectTimeout is in seconds, so a connection attempt gives up after 30 seconds.
@@ -327,12 +327,12 @@ namespace EvdeBex.Mssql
         }
         internal static string WhereQuery<T>(int Id)
         {
-            // Uses the property name, not a Column attribute name; with no primary key the result
-            // is empty, which yields an invalid WHERE clause.
+            // Uses the Column attribute name when it has one, else the property name; with no
+            // primary key the result is empty, which yields an invalid WHERE clause.
             var Pk_Prop = typeof(T).GetProperties().Where(prop => Attribute.IsDefined(prop, typeof(PrimaryKeyAttribute))).FirstOrDefault();
             string query = "";
             if (Pk_Prop != null)
-                query = Pk_Prop.Name + " = " + Id.ToString();
+                query = ((Attribute.GetCustomAttribute(Pk_Prop, typeof(ColumnAttribute)) as ColumnAttribute)?.ColumnName ?? Pk_Prop.Name) + " = " + Id.ToString();
             return query;
         }
         internal static string WhereQuery(string query, string whereQuery)

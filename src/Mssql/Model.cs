@@ -28,6 +28,9 @@ namespace EvdeBex.Mssql
                 // also ends in "s".
                 var TableName = modelName + "s";
 
+                if (Attribute.GetCustomAttribute(typeof(T), typeof(TableAttribute)) is TableAttribute table)
+                    return table.TableName;
+
                 if (modelName.EndsWith("News"))
                     TableName = modelName;
                 else if (modelName.EndsWith("s"))                
@@ -281,6 +284,7 @@ namespace EvdeBex.Mssql
                     saveParams.PKColumnName = PropertyName;
                     //For Pksaving
                     var isNumeric = int.TryParse(PropertyValue.ToString(), out int n);
+                    saveParams.PKValue = n;
                     if (PropertyValue.ToString() != "0" & isNumeric)
                     {
                         saveParams.QueryWhere = PropertyName + "=" + PropertyValue?.ToString();
@@ -339,7 +343,7 @@ namespace EvdeBex.Mssql
 
             using (SqlConnection conn = DataConnection.GetConnection(DatabaseName))
             {
-                SqlCommand cmd = new SqlCommand(Query.InsertQuery(TableName, properties, propParameters,pkColumnName),conn);
+                SqlCommand cmd = new SqlCommand(Query.InsertQuery(TableName, properties, pkColumnName, propParameters),conn);
 
                 for (int i = 0; i < PropListArr.Length; i++)
                 {
@@ -398,7 +402,7 @@ namespace EvdeBex.Mssql
 
             using (SqlConnection conn = DataConnection.GetConnection(DatabaseName))
             {
-                SqlCommand cmd = new SqlCommand(Query.RestoreInsertQuery(TableName,RestoreProperties,RestorePropParams,saveParams.PKColumnName), conn);
+                SqlCommand cmd = new SqlCommand(Query.RestoreInsertQuery(TableName,RestoreProperties,saveParams.PKColumnName,RestorePropParams), conn);
 
                 // The key parameter is added before the loop, and the loop then uses the non-key
                 // lists, so the two stay aligned with paramValues.

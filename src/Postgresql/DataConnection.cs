@@ -81,7 +81,7 @@ namespace EvdeBex.Postgresql
         {
             foreach (Type t in Assembly.GetCallingAssembly().GetTypes())
             {
-                if (t.BaseType.Name == typeof(Model<>).Name) // DbModel'dan türeyenler geliyor
+                if (t.BaseType?.Name == typeof(Model<>).Name) // DbModel'dan türeyenler geliyor
                 {
                     CreateTable(databaseName, t);
                 }
@@ -91,7 +91,7 @@ namespace EvdeBex.Postgresql
         {
             foreach (Type t in asm.GetTypes())
             {
-                if (t.BaseType.Name == typeof(Model<>).Name) // DbModel'dan türeyenler geliyor
+                if (t.BaseType?.Name == typeof(Model<>).Name) // DbModel'dan türeyenler geliyor
                 {
                     CreateTable(databaseName, t);
                 }
@@ -141,7 +141,7 @@ namespace EvdeBex.Postgresql
         {
             foreach (Type t in asm.GetTypes())
             {
-                if (t.BaseType.Name == typeof(Model<>).Name) // DbModel'dan türeyenler geliyor
+                if (t.BaseType?.Name == typeof(Model<>).Name) // DbModel'dan türeyenler geliyor
                 {
                     AlterTable(databaseName, t);
                 }
@@ -151,7 +151,7 @@ namespace EvdeBex.Postgresql
         {
             foreach (Type t in Assembly.GetCallingAssembly().GetTypes())
             {
-                if (t.BaseType.Name == typeof(Model<>).Name) // DbModel'dan türeyenler geliyor
+                if (t.BaseType?.Name == typeof(Model<>).Name) // DbModel'dan türeyenler geliyor
                 {
                     AlterTable(databaseName, t);
                 }

@@ -56,7 +56,7 @@ namespace EvdeBex.Postgresql
         {
             string tableName = typeof(T).BaseType.GetProperty("TableName").GetValue(null).ToString();
             string orderBy = exp.Body.ToString();
-            orderBy = orderBy.Substring(orderBy.IndexOf('(') + 1, orderBy.IndexOf(',') - orderBy.IndexOf('(') - 1);
+            orderBy = orderBy.Contains('(') ? orderBy.Substring(orderBy.IndexOf('(') + 1, orderBy.IndexOf(',') - orderBy.IndexOf('(') - 1) : orderBy;
             string alias = exp.Parameters[0].Name;
             orderBy = orderBy.Replace(alias + ".", "");
             orderBy = orderBy.Trim();
@@ -69,14 +69,14 @@ namespace EvdeBex.Postgresql
         {
             string tableName = typeof(T).BaseType.GetProperty("TableName").GetValue(null).ToString();
             string orderBy = exp1.Body.ToString();
-            orderBy = orderBy.Substring(orderBy.IndexOf('(') + 1, orderBy.IndexOf(',') - orderBy.IndexOf('(') - 1);
+            orderBy = orderBy.Contains('(') ? orderBy.Substring(orderBy.IndexOf('(') + 1, orderBy.IndexOf(',') - orderBy.IndexOf('(') - 1) : orderBy;
             string alias = exp1.Parameters[0].Name;
             orderBy = orderBy.Replace(alias + ".", "");
             orderBy = orderBy.Trim();
             orderBy = $"{tableName}.{orderBy}";
 
             string orderBy2 = exp2.Body.ToString();
-            orderBy2 = orderBy2.Substring(orderBy2.IndexOf('(') + 1, orderBy2.IndexOf(',') - orderBy2.IndexOf('(') - 1);
+            orderBy2 = orderBy2.Contains('(') ? orderBy2.Substring(orderBy2.IndexOf('(') + 1, orderBy2.IndexOf(',') - orderBy2.IndexOf('(') - 1) : orderBy2;
             alias = exp2.Parameters[0].Name;
             orderBy2 = orderBy2.Replace(alias + ".", "");
             orderBy2 = orderBy2.Trim();
@@ -91,7 +91,7 @@ namespace EvdeBex.Postgresql
         {
             string tableName = typeof(T).BaseType.GetProperty("TableName").GetValue(null).ToString();
             string orderBy = exp.Body.ToString();
-            orderBy = orderBy.Substring(orderBy.IndexOf('(') + 1, orderBy.IndexOf(',') - orderBy.IndexOf('(') - 1);
+            orderBy = orderBy.Contains('(') ? orderBy.Substring(orderBy.IndexOf('(') + 1, orderBy.IndexOf(',') - orderBy.IndexOf('(') - 1) : orderBy;
             string alias = exp.Parameters[0].Name;
             orderBy = orderBy.Replace(alias + ".", "");
             orderBy = orderBy.Trim();

@@ -26,6 +26,10 @@ namespace EvdeBex.Postgresql
                 var culture = new CultureInfo("en-US");
                 System.Threading.Thread.CurrentThread.CurrentCulture = culture;
 
+                if (Attribute.GetCustomAttribute(typeof(T), typeof(NArrow.TableAttribute)) is NArrow.TableAttribute table)
+                {
+                    return table.TableName.ToLower(culture);
+                }
                 string tableName = $"{modelName}s";
                 if (modelName.EndsWith("News"))
                 {
@@ -205,7 +209,7 @@ namespace EvdeBex.Postgresql
                                     if (propValue != DBNull.Value)
                                         saveParams.PropertyValues.Add(propValue);
                                     else saveParams.PropertyValues.Add(DBNull.Value);
-                                    saveParams.DbTypes.Add(NpgsqlDbType.Text);
+                                    saveParams.DbTypes.Add(NpgsqlDbType.Unknown);
                                 }
                             }
                         }
@@ -240,7 +244,7 @@ namespace EvdeBex.Postgresql
                                 if (propValue != DBNull.Value)
                                     saveParams.PropertyValues.Add(propValue);
                                 else saveParams.PropertyValues.Add(DBNull.Value);
-                                saveParams.DbTypes.Add(NpgsqlDbType.Text);
+                                saveParams.DbTypes.Add(NpgsqlDbType.Unknown);
                             }
                         }
                     }

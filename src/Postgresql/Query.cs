@@ -29,7 +29,7 @@ namespace EvdeBex.Postgresql
             {
                 Username = userId,
                 Password = pwd,
-                Database = databaseName,
+                Database = databaseName.ToLower(new CultureInfo("en-US")),
                 Host = server,
                 Port = port
             }.ConnectionString;
@@ -118,10 +118,8 @@ namespace EvdeBex.Postgresql
         }
         internal static string ColumnDataCountQuery(string tableName, string columnName)
         {
-            // The comparison with '' makes PostgreSQL cast the empty string to the column's type,
-            // so this suits text columns; for numeric or timestamp columns the cast fails at run
-            // time.
-            return $@"SELECT COUNT(*) FROM {tableName} WHERE {columnName} != '' AND {columnName} IS NOT NULL;";
+            // The column is compared as text, so this suits columns of any type.
+            return $@"SELECT COUNT(*) FROM {tableName} WHERE {columnName}::text != '' AND {columnName} IS NOT NULL;";
         }
         internal static string DeleteColumnQuery(string tableName, string columnName)
         {
@@ -430,13 +428,14 @@ namespace EvdeBex.Postgresql
         }
         internal static string WhereQuery<T>(int Id)
         {
-            // Uses the property name as written, not any ColumnAttribute name, and returns an
+            // Uses the ColumnAttribute name when it has one, else the property name, and returns an
             // empty string when no primary key is marked.
             PropertyInfo primaryKeyProperty = typeof(T).GetProperties().Where((prop) => Attribute.IsDefined(prop, typeof(PrimaryKeyAttribute))).FirstOrDefault();
             string whereQuery = "";
             if (primaryKeyProperty is not null)
             {
-                whereQuery = $"{primaryKeyProperty.Name} = {Id}";
+                string columnName = ((ColumnAttribute)Attribute.GetCustomAttribute(primaryKeyProperty, typeof(ColumnAttribute)))?.ColumnName;
+                whereQuery = $"{(!string.IsNullOrEmpty(columnName) ? columnName : primaryKeyProperty.Name)} = {Id}";
             }
             return whereQuery;
         }

@@ -1,0 +1,38 @@
+using EvdeBex;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.TestHost;
+using Xunit;
+
+namespace Postgresql.Tests
+{
+    public class MiddlewareTests
+    {
+        [Fact]
+        public async Task EachRequestGetsTheDatabaseOfItsHost()
+        {
+            string root = Directory.CreateTempSubdirectory().FullName;
+            Directory.CreateDirectory(Path.Combine(root, "wwwroot", "files"));
+            File.WriteAllText(Path.Combine(root, "wwwroot", "files", "tenant1.txt"), "");
+            var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = root });
+            builder.WebHost.UseTestServer();
+            await using var app = builder.Build();
+            app.UseEvdeBex();
+            app.Run(context => context.Response.WriteAsync(RequestDatabaseMiddleware.DatabaseName));
+            await app.StartAsync();
+            var client = app.GetTestClient();
+
+            async Task<string> NameFor(string host)
+            {
+                var request = new HttpRequestMessage(HttpMethod.Get, "/");
+                request.Headers.Host = host;
+                return await (await client.SendAsync(request)).Content.ReadAsStringAsync();
+            }
+
+            Assert.Equal("denemeDrabenia1", await NameFor("localhost"));
+            Assert.Equal("tenant1", await NameFor("tenant1"));
+            Assert.Equal("", await NameFor("tenant2"));
+        }
+    }
+}
