@@ -205,6 +205,9 @@ namespace EvdeBex.Mssql
             // The culture is set on the thread, and stays set after this returns, so that dates
             // and decimals are stringified in a single fixed format by GetPropertyValue.
             var culture = new CultureInfo("en-US");
+            // Newer ICU data puts a narrow no-break space before AM/PM, which the server does not
+            // read as a date; the plain en-US pattern keeps an ordinary space.
+            culture.DateTimeFormat.LongTimePattern = "h:mm:ss tt";
             Thread.CurrentThread.CurrentCulture = culture;
             SaveParams saveParams = new SaveParams();
             saveParams.Properties = "";

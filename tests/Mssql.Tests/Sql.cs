@@ -18,6 +18,15 @@ namespace Mssql.Tests
             Scalar("master", $"DROP DATABASE IF EXISTS {database}");
         }
 
+        public static string Row(string database, string sql)
+        {
+            using var conn = new SqlConnection($"Data Source=localhost;Initial Catalog={database};User ID=sa;Password=any");
+            conn.Open();
+            using var reader = new SqlCommand(sql, conn).ExecuteReader();
+            reader.Read();
+            return string.Join(" ", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue));
+        }
+
         public static int Count(string database, string sql) => Convert.ToInt32(Scalar(database, sql));
     }
 }
