@@ -13,4 +13,4 @@ fi
 pg_ctlcluster "$version" main start 2>/dev/null || pg_ctlcluster "$version" main status >/dev/null
 password=$(sed -n 's/.*string pwd = "\(.*\)";.*/\1/p' "$(dirname "$0")/../src/Postgresql/Query.cs")
 for _ in $(seq 30); do pg_isready -q -h localhost && break; sleep 1; done
-su postgres -c "psql -q -c \"ALTER USER postgres PASSWORD '$password';\""
+(cd / && su postgres -c "psql -q -c \"ALTER USER postgres PASSWORD '$password';\"")
