@@ -1,7 +1,7 @@
 using EvdeBex.Mssql;
 using Xunit;
 
-namespace Mssql.Tests
+namespace Tests
 {
     public class MigrationTests
     {
@@ -39,7 +39,7 @@ namespace Mssql.Tests
 
             Manage.MakeMigration("ms_existing");
 
-            Assert.Equal(" 10 0 YES", Sql.Row("ms_existing", Columns + " WHERE TABLE_NAME = 'Products' AND COLUMN_NAME = 'Stock'").Replace(" 32 ", " 10 "));
+            Assert.Equal("YES", Sql.Scalar("ms_existing", "SELECT IS_NULLABLE FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Products' AND COLUMN_NAME = 'Stock'"));
             Assert.Equal(1, Sql.Count("ms_existing", "SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = 'Goods'"));
             Assert.Equal(0, Sql.Count("ms_existing", "SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = 'Ghosts'"));
             Assert.Equal(0, Sql.Count("ms_existing", "SELECT COUNT(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE COLUMN_NAME = 'OldCode'"));

@@ -1,10 +1,12 @@
 using System.Data.SqlClient;
 
-namespace Mssql.Tests
+namespace Tests
 {
     /// <summary>Raw SQL for what the library has no call for, through SqlClient as the library's own.</summary>
     static class Sql
     {
+        public const string Prefix = "ms_";
+
         public static object Scalar(string database, string sql)
         {
             using var conn = new SqlConnection($"Data Source=localhost;Initial Catalog={database};User ID=sa;Password=any");

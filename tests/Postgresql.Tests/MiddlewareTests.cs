@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.TestHost;
 using Xunit;
 
-namespace Postgresql.Tests
+namespace Tests
 {
     public class MiddlewareTests
     {

@@ -2,7 +2,7 @@ using EvdeBex.Attributes;
 using EvdeBex.Postgresql;
 using Xunit;
 
-namespace Postgresql.Tests
+namespace Tests
 {
     public class MigrationTests
     {

@@ -1,10 +1,12 @@
 using Npgsql;
 
-namespace Postgresql.Tests
+namespace Tests
 {
     /// <summary>Raw SQL for what the library has no call for: fresh databases and schema checks.</summary>
     static class Sql
     {
+        public const string Prefix = "pg_";
+
         const string Server = "Host=localhost;Port=5432;Username=postgres;Password=YOUR_PASSWORD;Pooling=false;Database=";
 
         public static object Scalar(string database, string sql, params object[] values)

@@ -1,9 +1,13 @@
 using EvdeBex.Attributes;
+#if MSSQL
+using EvdeBex.Mssql;
+#else
 using EvdeBex.Postgresql;
+#endif
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
-namespace Postgresql.Tests
+namespace Tests
 {
     // An ordinary app assembly holds interfaces too; MakeMigration must pass over them.
     public interface IPriced

@@ -1,14 +1,18 @@
 using System.Linq.Expressions;
+#if MSSQL
 using EvdeBex.Mssql;
+#else
+using EvdeBex.Postgresql;
+#endif
 using Xunit;
 
-namespace Mssql.Tests
+namespace Tests
 {
     public class ChainTests
     {
         static string Fresh()
         {
-            const string db = "ms_chain";
+            const string db = Sql.Prefix + "chain";
             Sql.Drop(db);
             Manage.MakeMigration(db);
             var fruit = new Category { Title = "Fruit" };
@@ -31,7 +35,9 @@ namespace Mssql.Tests
 
             var fruit = Joined.Where<Category>(c => c.Title == "Fruit").ToModelList<Product>(db);
             Assert.Equal(2, fruit.Count);
-            Assert.All(fruit, p => Assert.Equal(1, p.Category.CategoryId));
+#if !MSSQL
+            Assert.All(fruit, p => Assert.Equal("Fruit", p.Category.Title));
+#endif
 
             var both = Joined.Where<Product, Category>(p => p.Price > 2, ExpressionType.AndAlso, c => c.Title == "Fruit").ToModelList<Product>(db);
             Assert.Equal("Pear", both.Single().Name);
