@@ -57,7 +57,7 @@ namespace SqlServerStandIn
                     Send(reply.ToArray());
                 }
             }
-            catch (Exception e) when (e is IOException or InvalidDataException or SocketException)
+            catch (Exception e)
             {
                 Console.Error.WriteLine(e.Message);
             }
@@ -262,7 +262,7 @@ namespace SqlServerStandIn
                     translator.AfterInsert(statements[i], connection);
                     reply.Done(done, (ushort)(more | (count >= 0 ? 0x10 : 0)), command, Math.Max(count, 0));
                 }
-                catch (NpgsqlException e)
+                catch (Exception e)
                 {
                     reply.Error(e.Message);
                     reply.Done(done, (ushort)(0x02 | (rpc ? 1 : 0)), command, 0);
