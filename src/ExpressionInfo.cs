@@ -41,6 +41,7 @@ namespace EvdeBex
             else if(node.Value == null)
             {
                 ex = ex.Replace(" == null)", " is null)");
+                ex = ex.Replace(" != null)", " is not null)");
             }
             return base.VisitConstant(node);
         }

@@ -70,7 +70,8 @@ namespace EvdeBex.Mssql
             ColumnName = ColumnName.Trim();
             // The column is qualified with T's table name so it stays unambiguous in joined
             // queries.
-            ColumnName = $"{TableName}.{ColumnName}";
+            string ColumnNameAttribute = typeof(T).GetProperty(ColumnName)?.GetCustomAttribute<ColumnAttribute>()?.ColumnName;
+            ColumnName = $"{TableName}.{(!string.IsNullOrEmpty(ColumnNameAttribute) ? ColumnNameAttribute : ColumnName)}";
             string orderBy = Query.OrderBy(ColumnName);
             return query + orderBy;
         }
@@ -83,14 +84,16 @@ namespace EvdeBex.Mssql
             string param = exp1.Parameters[0].Name;
             ColumnName1 = ColumnName1.Replace(param + ".", "");
             ColumnName1 = ColumnName1.Trim();
-            ColumnName1 = $"{TableName}.{ColumnName1}";
+            string ColumnName1Attribute = typeof(T).GetProperty(ColumnName1)?.GetCustomAttribute<ColumnAttribute>()?.ColumnName;
+            ColumnName1 = $"{TableName}.{(!string.IsNullOrEmpty(ColumnName1Attribute) ? ColumnName1Attribute : ColumnName1)}";
 
             string ColumnName2 = exp2.Body.ToString();
             ColumnName2 = ColumnName2.Contains('(') ? ColumnName2.Substring((ColumnName2.IndexOf('(') + 1), ((ColumnName2.IndexOf(',') - ColumnName2.IndexOf('(')) - 1)) : ColumnName2;
             param = exp2.Parameters[0].Name;
             ColumnName2 = ColumnName2.Replace(param + ".", "");
             ColumnName2 = ColumnName2.Trim();
-            ColumnName2 = $"{TableName}.{ColumnName2}";
+            string ColumnName2Attribute = typeof(T).GetProperty(ColumnName2)?.GetCustomAttribute<ColumnAttribute>()?.ColumnName;
+            ColumnName2 = $"{TableName}.{(!string.IsNullOrEmpty(ColumnName2Attribute) ? ColumnName2Attribute : ColumnName2)}";
 
             string orderBy = Query.OrderBy(ColumnName1, ColumnName2);
             return query + orderBy;
@@ -104,7 +107,8 @@ namespace EvdeBex.Mssql
             string param = exp.Parameters[0].Name;
             ColumnName = ColumnName.Replace(param + ".", "");
             ColumnName = ColumnName.Trim();
-            ColumnName = $"{TableName}.{ColumnName}";
+            string ColumnNameAttribute = typeof(T).GetProperty(ColumnName)?.GetCustomAttribute<ColumnAttribute>()?.ColumnName;
+            ColumnName = $"{TableName}.{(!string.IsNullOrEmpty(ColumnNameAttribute) ? ColumnNameAttribute : ColumnName)}";
             string orderBy = Query.OrderByDesc(ColumnName);
             return query + orderBy;
         }

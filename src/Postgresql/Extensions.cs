@@ -60,7 +60,8 @@ namespace EvdeBex.Postgresql
             string alias = exp.Parameters[0].Name;
             orderBy = orderBy.Replace(alias + ".", "");
             orderBy = orderBy.Trim();
-            orderBy = $"{tableName}.{orderBy}";
+            string orderByColumn = typeof(T).GetProperty(orderBy)?.GetCustomAttribute<NArrow.ColumnAttribute>()?.ColumnName;
+            orderBy = $"{tableName}.{(!string.IsNullOrEmpty(orderByColumn) ? orderByColumn : orderBy)}";
             string order = Query.OrderBy(orderBy);
             return query + order;
         }
@@ -73,14 +74,16 @@ namespace EvdeBex.Postgresql
             string alias = exp1.Parameters[0].Name;
             orderBy = orderBy.Replace(alias + ".", "");
             orderBy = orderBy.Trim();
-            orderBy = $"{tableName}.{orderBy}";
+            string orderByColumn = typeof(T).GetProperty(orderBy)?.GetCustomAttribute<NArrow.ColumnAttribute>()?.ColumnName;
+            orderBy = $"{tableName}.{(!string.IsNullOrEmpty(orderByColumn) ? orderByColumn : orderBy)}";
 
             string orderBy2 = exp2.Body.ToString();
             orderBy2 = orderBy2.Contains('(') ? orderBy2.Substring(orderBy2.IndexOf('(') + 1, orderBy2.IndexOf(',') - orderBy2.IndexOf('(') - 1) : orderBy2;
             alias = exp2.Parameters[0].Name;
             orderBy2 = orderBy2.Replace(alias + ".", "");
             orderBy2 = orderBy2.Trim();
-            orderBy2 = $"{tableName}.{orderBy2}";
+            string orderBy2Column = typeof(T).GetProperty(orderBy2)?.GetCustomAttribute<NArrow.ColumnAttribute>()?.ColumnName;
+            orderBy2 = $"{tableName}.{(!string.IsNullOrEmpty(orderBy2Column) ? orderBy2Column : orderBy2)}";
 
             string order = Query.OrderBy(orderBy, orderBy2);
 
@@ -95,7 +98,8 @@ namespace EvdeBex.Postgresql
             string alias = exp.Parameters[0].Name;
             orderBy = orderBy.Replace(alias + ".", "");
             orderBy = orderBy.Trim();
-            orderBy = $"{tableName}.{orderBy}";
+            string orderByColumn = typeof(T).GetProperty(orderBy)?.GetCustomAttribute<NArrow.ColumnAttribute>()?.ColumnName;
+            orderBy = $"{tableName}.{(!string.IsNullOrEmpty(orderByColumn) ? orderByColumn : orderBy)}";
             string order = Query.OrderByDesc(orderBy);
             return query + order;
         }

@@ -48,6 +48,10 @@ namespace Tests
             Assert.Equal(new[] { 19.99m, 2.50m }, byPrice.Select(p => p.Price));
             var byTwo = Joined.OrderBy<Product>(p => p.Price, p => p.ProductId).ToModelList<Product>(db);
             Assert.Equal(new[] { 2, 1, 3, 4 }, byTwo.Select(p => p.ProductId));
+            Assert.Equal(new[] { "Apple", "Axe", "Pear", "Saw" }, Joined.OrderBy<Product>(p => p.Name).ToModelList<Product>(db).Select(p => p.Name));
+            Assert.Equal(new[] { "Apple", "Pear", "Axe", "Saw" }, Joined.OrderBy<Product>(p => p.Price, p => p.Name).ToModelList<Product>(db).Select(p => p.Name));
+            Assert.Equal(new[] { "Apple", "Axe", "Pear", "Saw" }, Joined.OrderBy<Product>(p => p.Name, p => p.Price).ToModelList<Product>(db).Select(p => p.Name));
+            Assert.Equal("Saw", Joined.OrderByDesc<Product>(p => p.Name).ToModelList<Product>(db).First().Name);
             var table = Joined.OrderBy<Category>(c => c.Title).ToDataList(db);
             Assert.Equal(4, table.Rows.Count);
             Assert.Equal("Tools", table.Rows[3]["title"]);

@@ -52,6 +52,7 @@ namespace Tests
             Assert.Equal(2, Model<Product>.Get(db, p => p.Price > 2).Count);
             Assert.Equal("Pear", Model<Product>.Get(db, p => p.InStock == true).Single().Name);
             Assert.Equal("Pear", Model<Product>.Get(db, p => p.Stock == null).Single().Name);
+            Assert.Equal(new[] { "Apple", "Saw" }, Model<Product>.Get(db, p => p.Stock != null).Select(p => p.Name));
             Assert.Equal("Saw", Model<Product>.Get(db, p => p.Category.CategoryId == tools.CategoryId).Single().Name);
             Assert.Equal("O'Brien", Model<Category>.GetbyId(db, new Category { Title = "O'Brien" }.Save(db)).Title);
             Assert.Equal("O'Brien", Model<Category>.Get(db, c => c.Title == "O'Brien").Single().Title);
