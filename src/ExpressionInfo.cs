@@ -3,6 +3,7 @@ using System;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace EvdeBex
 {
@@ -20,20 +21,21 @@ namespace EvdeBex
 
         public string Values()
         {
-            ex = ex.Replace("OrElse", " OR ").Replace("AndAlso", " AND ").Replace("==", "=").Replace("\"", "'");
+            // Quoted values are matched first and kept as they are, so only the operators change.
+            ex = Regex.Replace(ex, @"'(?:[^']|'')*'|(?<= )(OrElse|AndAlso|==)(?= )", m => m.Value == "OrElse" ? " OR " : m.Value == "AndAlso" ? " AND " : m.Value == "==" ? "=" : m.Value);
             return ex;
         }
 
         protected override Expression VisitConstant(ConstantExpression node)
         {
-            if (node.Value != null && !node.Value.ToString().All(a => char.IsDigit(a)))
+            if (node.Value is string || node.Value != null && !node.Value.ToString().All(a => char.IsDigit(a)))
             {
-                if (!ex.Contains($"'{node.Value}'"))
+                if (node.Value is string || !ex.Contains($"'{node.Value}'"))
                 {
                     ex = ex.Replace("\"" + node.Value.ToString() + "\"", "N'" + node.Value.ToString().Replace("'", "''") + "'");
-                    if(node.Value.ToString() == "True" || node.Value.ToString() == "False")
+                    if(node.Value is bool)
                     {
-                        ex = ex.Replace(node.Value.ToString(), $"'{node.Value}'");
+                        ex = ex.Replace($"= {node.Value})", $"= '{node.Value}')").Replace($"({node.Value} ", $"('{node.Value}' ");
                     }
                 }
                    
@@ -56,7 +58,7 @@ namespace EvdeBex
                 string columnName = "";
                 if (fk==null && col==null)
                 {
-                    ex = ex.Replace(node.ToString(), tableName + "." + node.Member.Name);
+                    ex = Regex.Replace(ex, $@"\b{Regex.Escape(node.ToString())}\b", _ => tableName + "." + node.Member.Name);
                     return base.VisitMember(node);
                 }
                 columnName = thisProp.Name;
@@ -69,11 +71,11 @@ namespace EvdeBex
                     columnName = !string.IsNullOrEmpty(col.ColumnName) ? col.ColumnName : columnName;
                 }
                 if (string.IsNullOrEmpty(MemberAccessNode)){
-                    ex = ex.Replace(node.ToString(), tableName + "." + columnName);
+                    ex = Regex.Replace(ex, $@"\b{Regex.Escape(node.ToString())}\b", _ => tableName + "." + columnName);
                 }
                 else
                 {
-                    ex = ex.Replace(MemberAccessNode, tableName + "." + columnName);
+                    ex = Regex.Replace(ex, $@"\b{Regex.Escape(MemberAccessNode)}\b", _ => tableName + "." + columnName);
                     MemberAccessNode = "";
                 }
                 return base.VisitMember(node);

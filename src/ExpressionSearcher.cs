@@ -18,7 +18,7 @@ namespace EvdeBex
 
                 if (node != null && node.NodeType == ExpressionType.Parameter)
                     containsParameter = true;
-                else
+                else if (node != null)
                     ParameterlessExpressions.Add(node);
             }
             containsParameter |= oldContainsParameter;

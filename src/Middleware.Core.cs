@@ -6,6 +6,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using System.IO;
+using System.Threading;
 
 namespace EvdeBex
 {
@@ -14,8 +15,8 @@ namespace EvdeBex
         private readonly RequestDelegate next;
         private readonly ILogger<RequestDatabaseMiddleware> logger;
         private static IHostingEnvironment _env;
-        private static string databaseName;
-        public static string DatabaseName => databaseName;
+        private static readonly AsyncLocal<string> databaseName = new AsyncLocal<string>();
+        public static string DatabaseName => databaseName.Value;
 
         public RequestDatabaseMiddleware(RequestDelegate Next, ILogger<RequestDatabaseMiddleware> Logger, IHostingEnvironment env )
         {
@@ -26,7 +27,7 @@ namespace EvdeBex
 
         public async Task Invoke(HttpContext httpContext)
         {
-            databaseName = getDatabaseFromHost(httpContext);
+            databaseName.Value = getDatabaseFromHost(httpContext);
             await next(httpContext);
         }
         public static string getDatabaseFromHost(HttpContext HttpContext)

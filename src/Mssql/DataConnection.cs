@@ -125,11 +125,12 @@ namespace EvdeBex.Mssql
 
         /// <summary>
         /// Referenced tables are created first, so the foreign key constraints in this table's
-        /// column set find their targets. Two models that reference each other recurse without end.
+        /// column set find their targets; a model referencing itself is skipped, as its table is the
+        /// one being created. Two models that reference each other recurse without end.
         /// </summary>
         internal static int CreateTable(string databaseName, Type type)
         {
-            foreach (var prop in type.GetProperties().Where(prop => Attribute.IsDefined(prop, typeof(ForeignKeyAttribute))))
+            foreach (var prop in type.GetProperties().Where(prop => Attribute.IsDefined(prop, typeof(ForeignKeyAttribute)) && prop.PropertyType != type))
             {
                 CreateTable(databaseName, prop.PropertyType);
             }

@@ -96,8 +96,8 @@ namespace EvdeBex.Mssql
         internal static string ColumnDataCountQuery(string tableName, string columnName)
         {
             // Counts rows holding a non-empty value, so a column can be judged empty before it is
-            // dropped.
-            return string.Format("SELECT COUNT(*) FROM {0} WHERE {1} != '' AND {1} IS NOT NULL;", tableName, columnName);
+            // dropped; the value is compared as text, so a zero in a number column counts too.
+            return string.Format("SELECT COUNT(*) FROM {0} WHERE CAST({1} AS nvarchar(max)) != '' AND {1} IS NOT NULL;", tableName, columnName);
         }
         internal static string DeleteColumnQuery(string tableName, string columnName)
         {
@@ -196,9 +196,9 @@ namespace EvdeBex.Mssql
                     throw new Exception(string.Format("You must use a PrimaryKey attribute for one property of Model: {0} to use ForeignKey attribute", pInfo.PropertyType.Name));
             }
 
-            // Invariant lowering keeps "Int32" matching "int32" under any current culture;
-            // unmatched types leave ColumnType empty.
-            switch (pInfo.PropertyType.Name.ToLower(CultureInfo.GetCultureInfo("en")))
+            // Invariant lowering keeps "Int32" matching "int32" under any current culture; a
+            // nullable type is matched by its underlying type; unmatched types leave ColumnType empty.
+            switch ((System.Nullable.GetUnderlyingType(pInfo.PropertyType) ?? pInfo.PropertyType).Name.ToLower(CultureInfo.GetCultureInfo("en")))
             {
                 case "char": ColumnType = "nvarchar(1)"; break;
                 case "string":
@@ -209,7 +209,7 @@ namespace EvdeBex.Mssql
                         ColumnType = string.Format("nvarchar({0})", ColumnCharLength);
                     break;
                 case "byte": ColumnType = "tinyint"; break;
-                case "byte[]": ColumnType = "binary"; break;
+                case "byte[]": ColumnType = "varbinary(max)"; break;
                 case "int16": ColumnType = "smallint"; break;
                 case "int":
                 case "int32": ColumnType = "int"; break;
@@ -221,8 +221,8 @@ namespace EvdeBex.Mssql
                 case "datetime": ColumnType = "datetime"; break;
                 case "single": ColumnType = "real"; break;
             }
-            // Nullable<T> names are "Nullable`1", so the switch misses them and the underlying
-            // type is mapped here; other nullable types keep an empty type.
+            // Nullable<T> names are "Nullable`1"; the switch above already maps these through the
+            // underlying type, and this gives them the same type again.
             if (pInfo.PropertyType.IsGenericType && pInfo.PropertyType.GetGenericTypeDefinition() == typeof(Nullable<>))
             {
                 if ((pInfo.PropertyType == typeof(Nullable<bool>)) || (pInfo.PropertyType == typeof(Nullable<bool>)))

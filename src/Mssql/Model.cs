@@ -151,8 +151,8 @@ namespace EvdeBex.Mssql
         /// <returns>object</returns>
         internal static object GetPropertyValue(PropertyInfo property,object instance)
         {
-            // The return value is always either DBNull.Value or a string, never the raw typed
-            // value, so every parameter is passed as text.
+            // The return value is DBNull.Value, a byte array as it is, or else a string, never the
+            // raw typed value, so every other parameter is passed as text.
             object Value = "";
             // A null instance (for example, an unset foreign-key object) is written as NULL rather
             // than throwing.
@@ -166,7 +166,7 @@ namespace EvdeBex.Mssql
                 {
                     // ToString follows the current thread culture, which is why the save paths
                     // force en-US before building values.
-                    Value = property.GetValue(instance).ToString();
+                    Value = property.GetValue(instance) is byte[] bytes ? bytes : property.GetValue(instance).ToString();
                     if (property.PropertyType == typeof(DateTime))
                     {
                         var DateVal = property.GetValue(instance).ToString();

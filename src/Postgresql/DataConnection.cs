@@ -99,7 +99,7 @@ namespace EvdeBex.Postgresql
         }
         internal static int CreateTable(string databaseName, Type type)
         {
-            foreach (var prop in type.GetProperties().Where(prop => Attribute.IsDefined(prop, typeof(ForeignKeyAttribute))))
+            foreach (var prop in type.GetProperties().Where(prop => Attribute.IsDefined(prop, typeof(ForeignKeyAttribute)) && prop.PropertyType != type))
             {
                 CreateTable(databaseName, prop.PropertyType);
             }

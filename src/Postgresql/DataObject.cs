@@ -18,6 +18,11 @@ namespace EvdeBex.Postgresql
 
             List<T> list = new List<T>();
             T obj = default(T);
+            // The row's own columns come first; a referenced object reads a column of the same name
+            // only from the joined columns after them.
+            List<string> ownColumns = typeof(T).GetProperties()
+                .Select(p => (!string.IsNullOrEmpty(p.GetCustomAttribute<ColumnAttribute>()?.ColumnName) ? p.GetCustomAttribute<ColumnAttribute>().ColumnName
+                    : p.GetCustomAttribute<ForeignKeyAttribute>()?.GetColumnName(p) ?? p.Name).ToLower(culture)).ToList();
             while (dr.Read())
             {
                 obj = Activator.CreateInstance<T>(); // t instance activate
@@ -52,11 +57,12 @@ namespace EvdeBex.Postgresql
                                 {
                                     columnName = thisProp2Col.ColumnName;
                                 }
-                                if (!string.IsNullOrEmpty(Enumerable.Range(0, dr.FieldCount).Select(i => dr.GetName(i)).Where(f => f == columnName.ToLower(culture)).FirstOrDefault()))
+                                int ordinal = Enumerable.Range(0, dr.FieldCount).Where(i => dr.GetName(i) == columnName.ToLower(culture)).Skip(ownColumns.Contains(columnName.ToLower(culture)) ? 1 : 0).DefaultIfEmpty(-1).First();
+                                if (ordinal >= 0)
                                 {
-                                    if (!object.Equals(dr[columnName], DBNull.Value))
+                                    if (!object.Equals(dr[ordinal], DBNull.Value))
                                     {
-                                        prop2.SetValue(obj2, dr[columnName], null);
+                                        prop2.SetValue(obj2, dr[ordinal], null);
                                     }
 
                                 }

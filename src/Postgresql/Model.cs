@@ -129,7 +129,7 @@ namespace EvdeBex.Postgresql
                 }
                 else
                 {
-                    propValue = property.GetValue(instance).ToString();
+                    propValue = property.GetValue(instance) is byte[] bytes ? bytes : property.GetValue(instance).ToString();
                     if (property.PropertyType == typeof(DateTime))
                     {
                         string dtvalue = property.GetValue(instance).ToString();
@@ -186,7 +186,7 @@ namespace EvdeBex.Postgresql
                                 if (property.PropertyType == typeof(DateTime) || property.PropertyType == typeof(DateTime?))
                                 {
                                     if (propValue != DBNull.Value)
-                                        saveParams.PropertyValues.Add(Convert.ToDateTime(propValue));
+                                        saveParams.PropertyValues.Add(DateTime.SpecifyKind((DateTime)property.GetValue(Instance), DateTimeKind.Unspecified));
                                     else saveParams.PropertyValues.Add(DBNull.Value);
                                     saveParams.DbTypes.Add(NpgsqlDbType.Timestamp);
                                 }
@@ -209,7 +209,7 @@ namespace EvdeBex.Postgresql
                                     if (propValue != DBNull.Value)
                                         saveParams.PropertyValues.Add(propValue);
                                     else saveParams.PropertyValues.Add(DBNull.Value);
-                                    saveParams.DbTypes.Add(NpgsqlDbType.Unknown);
+                                    saveParams.DbTypes.Add(propValue is byte[] ? NpgsqlDbType.Bytea : NpgsqlDbType.Unknown);
                                 }
                             }
                         }
@@ -221,7 +221,7 @@ namespace EvdeBex.Postgresql
                             if (property.PropertyType == typeof(DateTime) || property.PropertyType == typeof(DateTime?))
                             {
                                 if (propValue != DBNull.Value)
-                                    saveParams.PropertyValues.Add(Convert.ToDateTime(propValue));
+                                    saveParams.PropertyValues.Add(DateTime.SpecifyKind((DateTime)property.GetValue(Instance), DateTimeKind.Unspecified));
                                 else saveParams.PropertyValues.Add(DBNull.Value);
                                 saveParams.DbTypes.Add(NpgsqlDbType.Timestamp);
                             }
@@ -244,7 +244,7 @@ namespace EvdeBex.Postgresql
                                 if (propValue != DBNull.Value)
                                     saveParams.PropertyValues.Add(propValue);
                                 else saveParams.PropertyValues.Add(DBNull.Value);
-                                saveParams.DbTypes.Add(NpgsqlDbType.Unknown);
+                                saveParams.DbTypes.Add(propValue is byte[] ? NpgsqlDbType.Bytea : NpgsqlDbType.Unknown);
                             }
                         }
                     }
@@ -377,7 +377,7 @@ namespace EvdeBex.Postgresql
             {
                 columnName = (!string.IsNullOrEmpty(attr.ColumnName)) ? attr.ColumnName : pkProp.Name;
             }
-            if ((GetPropertyValue(pkProp, this) != (object)"0"))
+            if ((GetPropertyValue(pkProp, this).ToString() != "0"))
             {
                 columnName = (!string.IsNullOrEmpty(columnName)) ? columnName : pkProp.Name;
                 where = $"{columnName.ToLower(culture)}={GetPropertyValue(pkProp, this)}";

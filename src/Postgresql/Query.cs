@@ -185,7 +185,7 @@ namespace EvdeBex.Postgresql
                     {
                         defaultValue = " DEFAULT(CURRENT_TIMESTAMP) ";
                     }
-                    else if ((pInfo.PropertyType.Name == typeof(bool).Name || pInfo.PropertyType.Name == typeof(bool?).Name) && (column.DefaultValue == "0" || column.DefaultValue == "1"))
+                    else if ((pInfo.PropertyType == typeof(bool) || pInfo.PropertyType == typeof(bool?)) && (column.DefaultValue == "0" || column.DefaultValue == "1"))
                     {
                         // The bool is interpolated as "True" or "False", which PostgreSQL accepts
                         // as a boolean literal, so "1" gives DEFAULT(True).
@@ -255,9 +255,9 @@ namespace EvdeBex.Postgresql
                 }
             }
           
-            // The type is chosen from the CLR type name alone. Unmatched types other than bool?,
-            // int? and DateTime? leave dbType empty, which produces invalid SQL.
-            switch (pInfo.PropertyType.Name.ToLower(CultureInfo.GetCultureInfo("en")))
+            // The type is chosen from the CLR type name alone, a nullable one's from its underlying
+            // type. Unmatched types leave dbType empty, which produces invalid SQL.
+            switch ((Nullable.GetUnderlyingType(pInfo.PropertyType) ?? pInfo.PropertyType).Name.ToLower(CultureInfo.GetCultureInfo("en")))
             {
                 case "char":
                     dbType = "varchar(1)";

@@ -192,26 +192,31 @@ namespace SqlServerStandIn
             Execute((string)values[0].Value, parameters, reply, true);
         }
 
-        /// <summary>A TYPE_INFO and its value: NVARCHAR (PLP too), NTEXT or INTN.</summary>
+        /// <summary>A TYPE_INFO and its value: NVARCHAR or VARBINARY (PLP too), NTEXT or INTN.</summary>
         static object ReadValue(BinaryReader reader)
         {
             byte type = reader.ReadByte();
             switch (type)
             {
                 case 0xE7:
+                case 0xA5:
                     ushort maxLength = reader.ReadUInt16();
-                    reader.ReadBytes(5);
+                    if (type == 0xE7)
+                        reader.ReadBytes(5);
+                    var bytes = new MemoryStream();
                     if (maxLength != 0xFFFF)
                     {
                         ushort length = reader.ReadUInt16();
-                        return length == 0xFFFF ? DBNull.Value : Encoding.Unicode.GetString(reader.ReadBytes(length));
+                        if (length == 0xFFFF)
+                            return DBNull.Value;
+                        bytes.Write(reader.ReadBytes(length));
                     }
-                    if (reader.ReadUInt64() == ulong.MaxValue)
+                    else if (reader.ReadUInt64() == ulong.MaxValue)
                         return DBNull.Value;
-                    var text = new MemoryStream();
-                    for (int chunk; (chunk = reader.ReadInt32()) != 0;)
-                        text.Write(reader.ReadBytes(chunk));
-                    return Encoding.Unicode.GetString(text.ToArray());
+                    else
+                        for (int chunk; (chunk = reader.ReadInt32()) != 0;)
+                            bytes.Write(reader.ReadBytes(chunk));
+                    return type == 0xE7 ? Encoding.Unicode.GetString(bytes.ToArray()) : bytes.ToArray();
                 case 0x63:
                     reader.ReadInt32();
                     reader.ReadBytes(5);
@@ -256,7 +261,8 @@ namespace SqlServerStandIn
                     foreach (var (name, value) in parameters.Concat(translated.Value.Parameters))
                     {
                         if (Regex.IsMatch(translated.Value.Sql, Regex.Escape(name) + @"\b", RegexOptions.IgnoreCase))
-                            npgsql.Parameters.Add(new NpgsqlParameter(name, NpgsqlDbType.Unknown) { Value = value is DBNull ? value : Convert.ToString(value) });
+                            npgsql.Parameters.Add(value is byte[] ? new NpgsqlParameter(name, NpgsqlDbType.Bytea) { Value = value }
+                                : new NpgsqlParameter(name, NpgsqlDbType.Unknown) { Value = value is DBNull ? value : Convert.ToString(value) });
                     }
                     long count = Run(npgsql, reply);
                     translator.AfterInsert(statements[i], connection);

@@ -104,6 +104,8 @@ namespace SqlServerStandIn
                     writer.Write(new byte[] { 0x6A, 17, (byte)column.Precision, (byte)column.Scale });
                 else if (type == typeof(DateTime))
                     writer.Write(new byte[] { 0x6F, 8 });
+                else if (type == typeof(byte[]))
+                    writer.Write(new byte[] { 0xA5, 0xFF, 0xFF });
                 else
                 {
                     writer.Write((byte)0xE7);
@@ -151,7 +153,7 @@ namespace SqlServerStandIn
                 else
                 {
                     // PLP: total length, one chunk, then a zero-length chunk to end it.
-                    byte[] text = Encoding.Unicode.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture));
+                    byte[] text = value as byte[] ?? Encoding.Unicode.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture));
                     writer.Write((ulong)text.Length);
                     if (text.Length > 0)
                     {

@@ -16,6 +16,7 @@ namespace Tests
             Assert.Equal("100   YES", Sql.Row("ms_new", Columns + " WHERE TABLE_NAME = 'Products' AND COLUMN_NAME = 'product_name'"));
             Assert.Equal(" 10 2 NO", Sql.Row("ms_new", Columns + " WHERE TABLE_NAME = 'Products' AND COLUMN_NAME = 'Price'"));
             Assert.Equal("50   NO", Sql.Row("ms_new", Columns + " WHERE TABLE_NAME = 'Categories' AND COLUMN_NAME = 'Title'"));
+            Assert.Equal(" 4 2 YES", Sql.Row("ms_new", Columns + " WHERE TABLE_NAME = 'Parts' AND COLUMN_NAME = 'Cost'"));
             Assert.Equal(7, Migration.GetCount("ms_new", m => m.Table_Name == "Products"));
             Assert.Equal("item_code", Migration.Get("ms_new", m => m.PropertyName == "Code").Single().ColumnName);
 

@@ -19,13 +19,21 @@ namespace Tests
             builder.WebHost.UseTestServer();
             await using var app = builder.Build();
             app.UseEvdeBex();
-            app.Run(context => context.Response.WriteAsync(RequestDatabaseMiddleware.DatabaseName));
+            var secondArrived = new TaskCompletionSource();
+            app.Run(async context =>
+            {
+                if (context.Request.Path == "/wait")
+                    await secondArrived.Task;
+                else if (context.Request.Path == "/second")
+                    secondArrived.SetResult();
+                await context.Response.WriteAsync(RequestDatabaseMiddleware.DatabaseName);
+            });
             await app.StartAsync();
             var client = app.GetTestClient();
 
-            async Task<string> NameFor(string host)
+            async Task<string> NameFor(string host, string path = "/")
             {
-                var request = new HttpRequestMessage(HttpMethod.Get, "/");
+                var request = new HttpRequestMessage(HttpMethod.Get, path);
                 request.Headers.Host = host;
                 return await (await client.SendAsync(request)).Content.ReadAsStringAsync();
             }
@@ -33,6 +41,10 @@ namespace Tests
             Assert.Equal("denemeDrabenia1", await NameFor("localhost"));
             Assert.Equal("tenant1", await NameFor("tenant1"));
             Assert.Equal("", await NameFor("tenant2"));
+
+            var first = NameFor("localhost", "/wait");
+            Assert.Equal("tenant1", await NameFor("tenant1", "/second"));
+            Assert.Equal("denemeDrabenia1", await first);
         }
     }
 }

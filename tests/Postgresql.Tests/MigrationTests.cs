@@ -20,6 +20,8 @@ namespace Tests
             Assert.Equal("boolean NO true", Sql.Scalar("pg_new", Columns, "products", "instock"));
             Assert.Equal("timestamp without time zone YES CURRENT_TIMESTAMP", Sql.Scalar("pg_new", Columns, "products", "added"));
             Assert.Equal("character varying(50) NO -", Sql.Scalar("pg_new", Columns, "categories", "title"));
+            Assert.Equal("numeric(4,2) YES -", Sql.Scalar("pg_new", Columns, "parts", "cost"));
+            Assert.Equal("integer(32,0) YES 0", Sql.Scalar("pg_new", Columns, "parts", "rank"));
             Assert.Equal("CASCADE", Sql.Scalar("pg_new", "SELECT delete_rule FROM information_schema.referential_constraints WHERE constraint_name = 'products_categories_categoryid_fk'"));
             Assert.Equal(7, Migration.GetCount("pg_new", m => m.Table_Name == "products"));
             Assert.Equal(2, Migration.GetCount("pg_new", m => m.Table_Name == "categories"));

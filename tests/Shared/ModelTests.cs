@@ -39,6 +39,16 @@ namespace Tests
             Assert.Equal(0.80m, stored.Price);
             Assert.Equal(fruit.CategoryId, stored.Category.CategoryId);
             Assert.True(stored.Added > DateTime.Now.AddDays(-1));
+
+            var gear = new Part { Name = "Gear", NameNote = "spare", Drawing = new byte[] { 1, 2, 3 }, Serial = 5000000000, Cost = 2.5m, Mass = 0.25 };
+            gear.PartId = gear.Save(db);
+            new Part { Name = "Tooth", Parent = gear }.Save(db);
+            var storedGear = Model<Part>.Get(db, p => p.Name == "Gear" && p.NameNote == "spare").Single();
+            Assert.Equal(new byte[] { 1, 2, 3 }, storedGear.Drawing);
+            Assert.Equal(((long?)5000000000, (decimal?)2.5m, (double?)0.25, (int?)0), (storedGear.Serial, storedGear.Cost, storedGear.Mass, storedGear.Rank));
+            var tooth = Model<Part>.Get(db, p => p.Name == "Tooth").Single();
+            Assert.Equal(gear.PartId, tooth.Parent.PartId);
+            Assert.Null(tooth.Parent.Name);
         }
 
         [Fact]
@@ -56,6 +66,9 @@ namespace Tests
             Assert.Equal("Saw", Model<Product>.Get(db, p => p.Category.CategoryId == tools.CategoryId).Single().Name);
             Assert.Equal("O'Brien", Model<Category>.GetbyId(db, new Category { Title = "O'Brien" }.Save(db)).Title);
             Assert.Equal("O'Brien", Model<Category>.Get(db, c => c.Title == "O'Brien").Single().Title);
+            new Category { Title = "12\" Saws" }.Save(db);
+            Assert.Equal("12\" Saws", Model<Category>.Get(db, c => c.Title == "12\" Saws").Single().Title);
+            Assert.Equal("Pear", Model<Product>.Get(db, p => string.Concat(p.Name, "!") == "Pear!").Single().Name);
             Assert.Equal("Fruit", Model<Category>.GetbyId(db, fruit.CategoryId).Title);
         }
 

@@ -48,4 +48,22 @@ namespace Tests
         public string Name { get; set; }
         public double Weight { get; set; }
     }
+
+    // A part may hang under another part of its own table.
+    public class Part : Model<Part>
+    {
+        [PrimaryKey]
+        public int PartId { get; set; }
+        [Column("label")]
+        public string Name { get; set; }
+        public string NameNote { get; set; }
+        public byte[] Drawing { get; set; }
+        public long? Serial { get; set; }
+        public decimal? Cost { get; set; }
+        public double? Mass { get; set; }
+        [Column(true, "0")]
+        public int? Rank { get; set; }
+        [ForeignKey]
+        public Part Parent { get; set; }
+    }
 }
