@@ -151,8 +151,8 @@ namespace EvdeBex.Mssql
         /// <returns>object</returns>
         internal static object GetPropertyValue(PropertyInfo property,object instance)
         {
-            // The return value is DBNull.Value, a byte array as it is, or else a string, never the
-            // raw typed value, so every other parameter is passed as text.
+            // The return value is DBNull.Value, a byte array unchanged, or else the value as a
+            // string, so every parameter but a byte array is passed as text.
             object Value = "";
             // A null instance (for example, an unset foreign-key object) is written as NULL rather
             // than throwing.
