@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq.Expressions;
 using System.Reflection;
-using NArrow = EvdeBex.Attributes;
+using EvdeBex.Attributes;
 
 namespace EvdeBex.Postgresql
 {
@@ -60,7 +60,7 @@ namespace EvdeBex.Postgresql
             string alias = exp.Parameters[0].Name;
             orderBy = orderBy.Replace(alias + ".", "");
             orderBy = orderBy.Trim();
-            string orderByColumn = typeof(T).GetProperty(orderBy)?.GetCustomAttribute<NArrow.ColumnAttribute>()?.ColumnName;
+            string orderByColumn = typeof(T).GetProperty(orderBy)?.GetCustomAttribute<ColumnAttribute>()?.ColumnName;
             orderBy = $"{tableName}.{(!string.IsNullOrEmpty(orderByColumn) ? orderByColumn : orderBy)}";
             string order = Query.OrderBy(orderBy);
             return query + order;
@@ -74,7 +74,7 @@ namespace EvdeBex.Postgresql
             string alias = exp1.Parameters[0].Name;
             orderBy = orderBy.Replace(alias + ".", "");
             orderBy = orderBy.Trim();
-            string orderByColumn = typeof(T).GetProperty(orderBy)?.GetCustomAttribute<NArrow.ColumnAttribute>()?.ColumnName;
+            string orderByColumn = typeof(T).GetProperty(orderBy)?.GetCustomAttribute<ColumnAttribute>()?.ColumnName;
             orderBy = $"{tableName}.{(!string.IsNullOrEmpty(orderByColumn) ? orderByColumn : orderBy)}";
 
             string orderBy2 = exp2.Body.ToString();
@@ -82,7 +82,7 @@ namespace EvdeBex.Postgresql
             alias = exp2.Parameters[0].Name;
             orderBy2 = orderBy2.Replace(alias + ".", "");
             orderBy2 = orderBy2.Trim();
-            string orderBy2Column = typeof(T).GetProperty(orderBy2)?.GetCustomAttribute<NArrow.ColumnAttribute>()?.ColumnName;
+            string orderBy2Column = typeof(T).GetProperty(orderBy2)?.GetCustomAttribute<ColumnAttribute>()?.ColumnName;
             orderBy2 = $"{tableName}.{(!string.IsNullOrEmpty(orderBy2Column) ? orderBy2Column : orderBy2)}";
 
             string order = Query.OrderBy(orderBy, orderBy2);
@@ -98,7 +98,7 @@ namespace EvdeBex.Postgresql
             string alias = exp.Parameters[0].Name;
             orderBy = orderBy.Replace(alias + ".", "");
             orderBy = orderBy.Trim();
-            string orderByColumn = typeof(T).GetProperty(orderBy)?.GetCustomAttribute<NArrow.ColumnAttribute>()?.ColumnName;
+            string orderByColumn = typeof(T).GetProperty(orderBy)?.GetCustomAttribute<ColumnAttribute>()?.ColumnName;
             orderBy = $"{tableName}.{(!string.IsNullOrEmpty(orderByColumn) ? orderByColumn : orderBy)}";
             string order = Query.OrderByDesc(orderBy);
             return query + order;

@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 
 using Npgsql;
-using NArrow = EvdeBex.Attributes;
 using System.Globalization;
 
 namespace EvdeBex.Postgresql

@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 
 using Npgsql;
 using NpgsqlTypes;
-using NArrow = EvdeBex.Attributes;
+using EvdeBex.Attributes;
 
 using System.Globalization;
 
@@ -26,7 +26,7 @@ namespace EvdeBex.Postgresql
                 var culture = new CultureInfo("en-US");
                 System.Threading.Thread.CurrentThread.CurrentCulture = culture;
 
-                if (Attribute.GetCustomAttribute(typeof(T), typeof(NArrow.TableAttribute)) is NArrow.TableAttribute table)
+                if (Attribute.GetCustomAttribute(typeof(T), typeof(TableAttribute)) is TableAttribute table)
                 {
                     return table.TableName.ToLower(culture);
                 }
@@ -164,9 +164,9 @@ namespace EvdeBex.Postgresql
             var props = Instance.GetType().GetProperties();
             foreach (PropertyInfo property in props)
             {
-                var attrC = (NArrow.ColumnAttribute?)Attribute.GetCustomAttribute(property, typeof(NArrow.ColumnAttribute));
-                var attrP = (NArrow.PrimaryKeyAttribute?)Attribute.GetCustomAttribute(property, typeof(NArrow.PrimaryKeyAttribute));
-                var attrF = (NArrow.ForeignKeyAttribute?)Attribute.GetCustomAttribute(property, typeof(NArrow.ForeignKeyAttribute));
+                var attrC = (ColumnAttribute?)Attribute.GetCustomAttribute(property, typeof(ColumnAttribute));
+                var attrP = (PrimaryKeyAttribute?)Attribute.GetCustomAttribute(property, typeof(PrimaryKeyAttribute));
+                var attrF = (ForeignKeyAttribute?)Attribute.GetCustomAttribute(property, typeof(ForeignKeyAttribute));
 
                 var columnName = property.Name.ToLower(culture);
                 var propValue = GetPropertyValue(property, Instance);
@@ -256,7 +256,7 @@ namespace EvdeBex.Postgresql
                             columnName = (!string.IsNullOrEmpty(attrC.ColumnName)) ? attrC.ColumnName : attrF.GetColumnName(property);
                         }
                         var fkValue = property.GetValue(Instance);
-                        PropertyInfo? pkProp = property.PropertyType.GetProperties().Where(prop => Attribute.IsDefined(prop, typeof(NArrow.PrimaryKeyAttribute))).FirstOrDefault();
+                        PropertyInfo? pkProp = property.PropertyType.GetProperties().Where(prop => Attribute.IsDefined(prop, typeof(PrimaryKeyAttribute))).FirstOrDefault();
                         if (pkProp != null)
                         {
                             propValue = GetPropertyValue(pkProp, fkValue);
@@ -370,8 +370,8 @@ namespace EvdeBex.Postgresql
             Type type = GetType();
             type.GetProperties();
             string where = "";
-            var pkProp = type.GetProperties().Where(prop => Attribute.IsDefined(prop, typeof(NArrow.PrimaryKeyAttribute))).FirstOrDefault();
-            var attr = (NArrow.ColumnAttribute?)Attribute.GetCustomAttribute(pkProp, typeof(NArrow.ColumnAttribute));
+            var pkProp = type.GetProperties().Where(prop => Attribute.IsDefined(prop, typeof(PrimaryKeyAttribute))).FirstOrDefault();
+            var attr = (ColumnAttribute?)Attribute.GetCustomAttribute(pkProp, typeof(ColumnAttribute));
             string columnName = "";
             if (attr != null)
             {
