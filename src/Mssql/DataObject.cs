@@ -47,8 +47,8 @@ namespace EvdeBex.Mssql
                             // A foreign key property gets a stub object holding only its primary
                             // key value; the other fields of the referenced row are not loaded.
                             object fkobj = Activator.CreateInstance(prop.PropertyType);
-                            var field1 = prop.PropertyType.GetProperties().Where(prop => Attribute.IsDefined(prop, typeof(PrimaryKeyAttribute))).FirstOrDefault();
-                            field1.SetValue(fkobj, dr[ColumnName], null);
+                            var pkProp = prop.PropertyType.GetProperties().Where(prop => Attribute.IsDefined(prop, typeof(PrimaryKeyAttribute))).FirstOrDefault();
+                            pkProp.SetValue(fkobj, dr[ColumnName], null);
                             prop.SetValue(obj, fkobj, null);
                         }
                         else
@@ -90,8 +90,8 @@ namespace EvdeBex.Mssql
                         if (fk != null)
                         {
                             object fkobj = Activator.CreateInstance(prop.PropertyType);
-                            var field1 = prop.PropertyType.GetProperties().Where(prop => Attribute.IsDefined(prop, typeof(PrimaryKeyAttribute))).FirstOrDefault();
-                            field1.SetValue(fkobj, dr[ColumnName], null);
+                            var pkProp = prop.PropertyType.GetProperties().Where(prop => Attribute.IsDefined(prop, typeof(PrimaryKeyAttribute))).FirstOrDefault();
+                            pkProp.SetValue(fkobj, dr[ColumnName], null);
                             prop.SetValue(obj, fkobj, null);
                         }
                         else

@@ -18,21 +18,21 @@ namespace EvdeBex.Mssql
 
             // Takes the expression text, cuts the parameter name before "=>" and strips "param."
             // prefixes, so x => x.UserId becomes UserId.
-            string ex1lastApplyQuery = exp1.ToString();
-            string ex1param = ex1lastApplyQuery.Substring(0, ex1lastApplyQuery.IndexOf("=>")).Trim();
-            ex1lastApplyQuery = ex1lastApplyQuery.Substring(ex1lastApplyQuery.IndexOf("=>") + 2);
-            ex1lastApplyQuery = ex1lastApplyQuery.Replace(ex1param + ".", "");
-            ex1lastApplyQuery = ex1lastApplyQuery.Trim();
+            string joinColumn1 = exp1.ToString();
+            string ex1param = joinColumn1.Substring(0, joinColumn1.IndexOf("=>")).Trim();
+            joinColumn1 = joinColumn1.Substring(joinColumn1.IndexOf("=>") + 2);
+            joinColumn1 = joinColumn1.Replace(ex1param + ".", "");
+            joinColumn1 = joinColumn1.Trim();
 
             Type t2 = typeof(Tx);
 
-            string ex2lastApplyQuery = exp2.ToString();
-            string ex2param = ex2lastApplyQuery.Substring(0, ex2lastApplyQuery.IndexOf("=>")).Trim();
-            ex2lastApplyQuery = ex2lastApplyQuery.Substring(ex2lastApplyQuery.IndexOf("=>") + 2);
-            ex2lastApplyQuery = ex2lastApplyQuery.Replace(ex2param + ".", "");
-            ex2lastApplyQuery = ex2lastApplyQuery.Trim();
+            string joinColumn2 = exp2.ToString();
+            string ex2param = joinColumn2.Substring(0, joinColumn2.IndexOf("=>")).Trim();
+            joinColumn2 = joinColumn2.Substring(joinColumn2.IndexOf("=>") + 2);
+            joinColumn2 = joinColumn2.Replace(ex2param + ".", "");
+            joinColumn2 = joinColumn2.Trim();
 
-            var joinQuery = Query.JoinQueryAppend(t, ex1lastApplyQuery, t2, ex2lastApplyQuery);
+            var joinQuery = Query.JoinQueryAppend(t, joinColumn1, t2, joinColumn2);
             return joinQueryFirst + joinQuery;
         }
 
@@ -45,13 +45,13 @@ namespace EvdeBex.Mssql
 
         public static string Where<T, Tx>(this string joinQuery, Expression<Func<T, bool>> exp1, ExpressionType condition, Expression<Func<Tx, bool>> exp2)
         {
-            string lastApplyQuery1 = Query.WhereQuery(exp1);
-            string lastApplyQuery2 = Query.WhereQuery(exp2);
+            string whereQuery1 = Query.WhereQuery(exp1);
+            string whereQuery2 = Query.WhereQuery(exp2);
             // Turns the ExpressionType name into SQL: OrElse becomes " OR " and AndAlso becomes "
             // AND ". Any other type name is left as it is.
             string strcondition = condition.ToString().Replace("OrElse", " OR ").Replace("AndAlso", " AND ").Replace("Or", " OR ").Replace("And", " AND ");
 
-            string mergedQuery = lastApplyQuery1 + strcondition + lastApplyQuery2;
+            string mergedQuery = whereQuery1 + strcondition + whereQuery2;
 
             joinQuery = Query.WhereQuery(joinQuery, mergedQuery);
             return joinQuery;

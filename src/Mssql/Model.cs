@@ -98,21 +98,19 @@ namespace EvdeBex.Mssql
             // Expression text looks like "a => a.Id". The parameter name before "=>" is cut off,
             // then "a." is stripped, leaving the member name "Id".
             var joinColumn1 = expression1.ToString();
-            var joinColumn11 = joinColumn1.Substring(0, joinColumn1.IndexOf("=>")).Trim();
+            var parameter1 = joinColumn1.Substring(0, joinColumn1.IndexOf("=>")).Trim();
             joinColumn1 = joinColumn1.Substring(joinColumn1.IndexOf("=>") + 2);
-            joinColumn1 = joinColumn1.Replace(joinColumn11 + ".", "");
+            joinColumn1 = joinColumn1.Replace(parameter1 + ".", "");
             joinColumn1 = joinColumn1.Trim();
 
             Type t2 = typeof(Tx);
             var joinColumn2 = expression2.ToString();
-            var joinColumn22 = joinColumn2.Substring(0, joinColumn2.IndexOf("=>")).Trim();
+            var parameter2 = joinColumn2.Substring(0, joinColumn2.IndexOf("=>")).Trim();
             joinColumn2 = joinColumn2.Substring(joinColumn2.IndexOf("=>") + 2);  
-            joinColumn2 = joinColumn2.Replace(joinColumn22 + ".", "");
+            joinColumn2 = joinColumn2.Replace(parameter2 + ".", "");
             joinColumn2 = joinColumn2.Trim();
 
-            var s = Query.JoinQueryFirst(t1, joinColumn1, t2, joinColumn2);
-
-            return s;
+            return Query.JoinQueryFirst(t1, joinColumn1, t2, joinColumn2);
         }
 
         /// <summary>

@@ -13,11 +13,11 @@ namespace EvdeBex.Postgresql
             var culture = new CultureInfo("en-US");
             System.Threading.Thread.CurrentThread.CurrentCulture = culture;
             databaseName = databaseName.ToLower(culture);
-            Assembly calAssmbly = Assembly.GetCallingAssembly();
+            Assembly callingAssembly = Assembly.GetCallingAssembly();
             if (DataConnection.CheckDatabase(databaseName))
             {
                 #region Usual Db checks
-                DataConnection.AlterTables(databaseName, calAssmbly);
+                DataConnection.AlterTables(databaseName, callingAssembly);
                 DataConnection.CheckMigration(databaseName);
                 #endregion
             }
@@ -26,7 +26,7 @@ namespace EvdeBex.Postgresql
                 #region New Database Creation
                 DataConnection.CreateDatabase(databaseName);
                 DataConnection.CreateMigrationTable(databaseName);
-                DataConnection.CreateTables(databaseName, calAssmbly);
+                DataConnection.CreateTables(databaseName, callingAssembly);
                 #endregion
             }
 
