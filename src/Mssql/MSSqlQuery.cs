@@ -225,7 +225,7 @@ namespace EvdeBex.Mssql
             // underlying type, and this gives them the same type again.
             if (pInfo.PropertyType.IsGenericType && pInfo.PropertyType.GetGenericTypeDefinition() == typeof(Nullable<>))
             {
-                if ((pInfo.PropertyType == typeof(Nullable<bool>)) || (pInfo.PropertyType == typeof(Nullable<bool>)))
+                if (pInfo.PropertyType == typeof(Nullable<bool>))
                 { ColumnType = "bit"; }
                 else if (pInfo.PropertyType == typeof(Nullable<int>))
                 {
@@ -256,8 +256,7 @@ namespace EvdeBex.Mssql
                     migration.Save(databaseName);
             }
 
-            var Column = (string.IsNullOrEmpty(ColumnName) ? pInfo.Name : ColumnName) + " " + ColumnType + ColumnExtra + Nullable + Default;
-            return Column;
+            return (string.IsNullOrEmpty(ColumnName) ? pInfo.Name : ColumnName) + " " + ColumnType + ColumnExtra + Nullable + Default;
         }
         /// <summary>
         /// Every public property becomes a column; a type with no properties leaves an empty string
@@ -277,23 +276,19 @@ namespace EvdeBex.Mssql
         }
         internal static string SelectQuery(string TableName)
         {
-            var query = string.Format("SELECT * FROM {0};", TableName);
-            return query;
+            return string.Format("SELECT * FROM {0};", TableName);
         }
         internal static string SelectQuery(string TableName, string whereQuery)
         {
-            var query = string.Format("SELECT * FROM {0} WHERE {1};", TableName, whereQuery);
-            return query;
+            return string.Format("SELECT * FROM {0} WHERE {1};", TableName, whereQuery);
         }
         internal static string SelectCountQuery(string TableName)
         {
-            var query = string.Format("SELECT COUNT(*) FROM {0}", TableName);
-            return query;
+            return string.Format("SELECT COUNT(*) FROM {0}", TableName);
         }
         internal static string SelectCountQuery(string TableName, string whereQuery)
         {
-            var query = string.Format("SELECT COUNT(*) FROM {0} WHERE {1};", TableName, whereQuery);
-            return query;
+            return string.Format("SELECT COUNT(*) FROM {0} WHERE {1};", TableName, whereQuery);
         }
         internal static string InsertQuery(string TableName, string Properties, string PkColumnName, string PropertyValues)
         {

@@ -368,7 +368,6 @@ namespace EvdeBex.Postgresql
             System.Threading.Thread.CurrentThread.CurrentCulture = culture;
             
             Type type = GetType();
-            type.GetProperties();
             string where = "";
             var pkProp = type.GetProperties().Where(prop => Attribute.IsDefined(prop, typeof(PrimaryKeyAttribute))).FirstOrDefault();
             var attr = (ColumnAttribute?)Attribute.GetCustomAttribute(pkProp, typeof(ColumnAttribute));

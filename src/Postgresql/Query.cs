@@ -305,7 +305,7 @@ namespace EvdeBex.Postgresql
                 default:
                     if (pInfo.PropertyType.IsGenericType && pInfo.PropertyType.GetGenericTypeDefinition() == typeof(Nullable<>))
                     {
-                        if (pInfo.PropertyType == typeof(bool?) || pInfo.PropertyType == typeof(bool?))
+                        if (pInfo.PropertyType == typeof(bool?))
                         {
                             dbType = "boolean";
                         }
